@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BTCPayServer.Abstractions.Contracts;
 using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Configuration;
 
 namespace BTCPayServer.Plugins.ElveLor
 {
@@ -17,9 +18,11 @@ namespace BTCPayServer.Plugins.ElveLor
         private readonly IStoreRepository _storeRepository;
         private readonly IMemoryCache _memoryCache;
         private readonly IHttpClientFactory _httpClientFactory;
+        private readonly IConfiguration _configuration;
 
-        public ElveLorService(IStoreRepository storeRepository, IMemoryCache memoryCache, IHttpClientFactory httpClientFactory)
+        public ElveLorService(IStoreRepository storeRepository, IMemoryCache memoryCache, IHttpClientFactory httpClientFactory, IConfiguration configuration)
         {
+            _configuration = configuration;
             _storeRepository = storeRepository;
             _memoryCache = memoryCache;
             _httpClientFactory = httpClientFactory;
@@ -47,7 +50,7 @@ namespace BTCPayServer.Plugins.ElveLor
         private HttpClient Client()
         {
             var client = _httpClientFactory.CreateClient(nameof(ElveLorService));
-            client.BaseAddress = new Uri(ElveLorAsset.ApiBase);
+            client.BaseAddress = new Uri(_configuration["ElveLor:ApiBase"] ?? ElveLorAsset.ApiBase);
             client.Timeout = TimeSpan.FromSeconds(30);
             return client;
         }
